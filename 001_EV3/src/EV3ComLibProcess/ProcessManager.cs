@@ -80,6 +80,7 @@ namespace EV3ComLibProcess {
 
 		private static void InitializeProcessHooks() {
 			ProcessHelpers.MemoryTracker.Register();
+			AppDomain.CurrentDomain.UnhandledException += UnhandledExceptionHandler;
 		}
 
 		private static void DoStandaloneInteractiveTest() {

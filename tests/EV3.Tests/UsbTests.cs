@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Threading.Tasks;
+using EV3.USB;
+using Xunit;
+
+namespace EV3.Tests
+{
+    /// <summary>
+    /// Jobs 8 and 10 over USB, through EV3.USB.Manager as EV3CommLib calls it, on the stand-in
+    /// USB library and brick.
+    /// </summary>
+    public class UsbTests
+    {
+        private const int FirmwareUpdateMode = 6;
+        private readonly Manager.Connection connection = new Manager().DeviceConnection;
+
+        [Fact]
+        public void DirectCommandReplyReachesTheReceiver()
+        {
+            byte[] received = null;
+            connection._onRecievedData += data => received = data;
+            connection.ConnectDevice();
+
+            connection.WriteRead(new byte[] { 0x07, 0x00, 0x2A, 0x00, 0x00, 0x02, 0x00, 0x01, 0x01 }, Manager.Connection.ReadWaitType.FastCall, null);
+
+            Assert.Equal(new byte[] { 0x05, 0x00, 0x2A, 0x00, 0x02, 0x00, 0x00 }, received);
+        }
+
+        /// <summary>
+        /// Drives the upgrade as the host does: ContinueFirmwareUpgrade again after each progress
+        /// reply, until 100 or an error; returns the progress values, or "error N".
+        /// </summary>
+        private string Upgrade(int imageSize)
+        {
+            var image = new byte[imageSize];
+            new Random(imageSize).NextBytes(image);
+            string file = Path.GetTempFileName();
+            File.WriteAllBytes(file, image);
+
+            var replies = new BlockingCollection<string>();
+            Action<int> onError = code => replies.Add("error " + code);
+            Action<int> onProgress = null;
+            Action recall = null;
+            recall = () => connection.ContinueFirmwareUpgrade(FirmwareUpdateMode, onError, onProgress, recall);
+            onProgress = progress =>
+            {
+                replies.Add(progress.ToString());
+                if (progress > 0 && progress < 100)
+                    Task.Run(recall);
+            };
+
+            connection.ConnectDevice();
+            connection.StartFirmwareUpgrade(new Uri(file).AbsoluteUri, "1.10", FirmwareUpdateMode, onError, onProgress);
+            Task.Run(recall);
+
+            string all = "", reply;
+            while (replies.TryTake(out reply, 30000))
+            {
+                all += reply + " ";
+                if (reply == "100" || reply.StartsWith("error"))
+                    break;
+            }
+            return all.Trim();
+        }
+
+        [Fact]
+        public void FirmwareUpgradeDownloadsTheImageAndReachesHundredPercent()
+        {
+            // Download reaches 93%, the checksum matches, the brick starts the new firmware.
+            string progress = Upgrade(3 * 1018 + 308);
+            Assert.StartsWith("0 1 ", progress);
+            Assert.EndsWith(" 93 100", progress);
+        }
+
+        [Fact]
+        public void FirmwareOfTheWrongSizeFailsTheChecksum()
+        {
+            // The last chunk is sent as 308 bytes, so the brick's checksum differs.
+            Assert.EndsWith(" 93 error -1", Upgrade(3 * 1018 + 100));
+        }
+    }
+}
