@@ -29,7 +29,7 @@ namespace Lego.Ev3.System
         public byte[] Answer(byte[] buffer)
         {
             int length = buffer[0] | buffer[1] << 8;
-            if (length < 3 || buffer.Length < length + 2)
+            if (length < 4 || buffer.Length < length + 2)
                 throw new InvalidDataException("Frame shorter than its header says: " + buffer.Length + " bytes");
             var frame = new byte[length + 2];
             Array.Copy(buffer, frame, frame.Length);
