@@ -138,6 +138,13 @@ namespace EV3ComLibProcess {
 				{
 					EV3.Logger.I(ctx, tag, "Starting in RMI mode");
 					InitializeRemoting();
+					// The host ends the service by setting "StopProcess"; wait off the UI thread,
+					// whose dispatcher still runs the USB discoverer.
+					var app = Application.Current;
+					new Thread(delegate () {
+						WaitForTheEnd("Waiting for StopProcess");
+						app.Dispatcher.BeginInvoke(new Action(() => app.Shutdown(0)));
+					}) { IsBackground = true }.Start();
 				}
 			}
 			catch (Exception e)
