@@ -1,14 +1,17 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Reflection;
 using System.Threading.Tasks;
 using EV3.USB;
+using EV3.WinDesktop.ComLib;
+using RemoteableEV3CommLib;
 using Xunit;
 
 namespace EV3.Tests
 {
     /// <summary>
-    /// Jobs 8 and 10 over USB, through EV3.USB.Manager as EV3CommLib calls it, on the stand-in
+    /// Jobs 8, 9 and 10 over USB, through EV3.USB.Manager as EV3CommLib calls it, on the stand-in
     /// USB library and brick.
     /// </summary>
     public class UsbTests
@@ -26,6 +29,29 @@ namespace EV3.Tests
             connection.WriteRead(new byte[] { 0x07, 0x00, 0x2A, 0x00, 0x00, 0x02, 0x00, 0x01, 0x01 }, Manager.Connection.ReadWaitType.FastCall, null);
 
             Assert.Equal(new byte[] { 0x05, 0x00, 0x2A, 0x00, 0x02, 0x00, 0x00 }, received);
+        }
+
+        [Fact]
+        public void PlugAndUnplugReachTheHost()
+        {
+            var callback = new TestCallback();
+            var lib = new EV3CommLib();
+            ((IRemotableEV3CommLib)lib).Init(callback);
+            IRequestToComLib comLib = lib;
+            // The discoverer calls the delegates EV3CommLib joined to its own handlers.
+            var discoverer = ((Manager)typeof(EV3CommLib).GetField("usbManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(lib)).USBDiscoverer;
+
+            discoverer.onEV3Connected("EV3", 5);
+            Assert.Equal("{\"name\":\"EV3\",\"mac\":\"00:16:53:12:34:56\",\"pid\":5}", callback.Next("UsbConnected"));
+            comLib.RequestIsConnected(1);
+            Assert.Equal("{\"activityId\":1,\"resAsStr\":\"True\"}", callback.Next("IsConnected"));
+            comLib.SendData(new byte[] { 0x07, 0x00, 0x2A, 0x00, 0x00, 0x02, 0x00, 0x01, 0x01 });
+            Assert.Equal("{\"0\":5,\"1\":0,\"2\":42,\"3\":0,\"4\":2,\"5\":0,\"6\":0}", callback.Next("DataFromBrick"));
+
+            discoverer.onEV3Disconnected();
+            Assert.Equal("00:16:53:12:34:56", callback.Next("Unplugged"));
+            comLib.RequestIsConnected(2);
+            Assert.Equal("{\"activityId\":2,\"resAsStr\":\"False\"}", callback.Next("IsConnected"));
         }
 
         /// <summary>
