@@ -11,7 +11,6 @@ namespace WebBrowserProcess
         [Flags]
         public enum SWP : uint
         {
-            NOSIZE = 0x0001,
             NOMOVE = 0x0002,
             NOZORDER = 0x0004,
             NOACTIVATE = 0x0010,
