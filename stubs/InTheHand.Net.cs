@@ -155,13 +155,6 @@ namespace InTheHand.Net.Sockets
             Remembered = Authenticated = brick != null && brick.Paired;
             Connected = BluetoothClient.IsConnectedTo(DeviceAddress);
         }
-
-        /// <summary>
-        /// Would write the device's name back to the stack; the settings file is not written.
-        /// </summary>
-        public void Update()
-        {
-        }
     }
 
     public class DiscoverDevicesEventArgs : EventArgs
@@ -235,7 +228,7 @@ namespace InTheHand.Net.Sockets
             if (BricksInRange.Find(remoteEP.Address) == null)
                 throw new SocketException((int)SocketError.TimedOut);
             address = remoteEP.Address.ToInt64();
-            stream = new StandInBrickStream(new StandInBrick());
+            stream = new StandInBrickStream(new StandInBrick(), () => BricksInRange.Find(remoteEP.Address) != null);
             lock (connectedAddresses)
                 connectedAddresses.Add(address);
         }

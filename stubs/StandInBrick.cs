@@ -18,7 +18,7 @@ namespace Lego.Ev3.System
         private const byte DirectReply = 0x02;
         private const byte SystemReply = 0x03;
         private const byte BeginDownloadWithErase = 0xF0, BeginDownload = 0xF1, DownloadData = 0xF2,
-                           ChipErase = 0xF3, GetChecksum = 0xF5;
+                           ChipErase = 0xF3, StartApplication = 0xF4, GetChecksum = 0xF5;
 
         private readonly List<byte> downloaded = new List<byte>();
 
@@ -64,7 +64,8 @@ namespace Lego.Ev3.System
 
         /// <summary>
         /// Keeps what the firmware-update commands send; the checksum request answers the CRC-32
-        /// of all bytes downloaded since the last erase or begin.
+        /// of all bytes downloaded since the last erase or begin. Starting the new firmware drops
+        /// the link, as the brick restarts.
         /// </summary>
         private byte[] SystemCommand(byte opcode, byte[] frame)
         {
@@ -81,6 +82,8 @@ namespace Lego.Ev3.System
                     break;
                 case GetChecksum:
                     return Crc32.Hash(downloaded.ToArray());
+                case StartApplication:
+                    throw new IOException("The brick restarts into its new firmware and drops the link");
             }
             return new byte[0];
         }
@@ -88,20 +91,25 @@ namespace Lego.Ev3.System
 
     /// <summary>
     /// A Bluetooth serial link to a stand-in brick: each written frame's reply is read back.
+    /// A write throws once the brick is out of range.
     /// </summary>
     public class StandInBrickStream : Stream
     {
         private readonly StandInBrick brick;
+        private readonly Func<bool> inRange;
         private readonly Queue<byte> pending = new Queue<byte>();
         private bool closed;
 
-        public StandInBrickStream(StandInBrick brick)
+        public StandInBrickStream(StandInBrick brick, Func<bool> inRange)
         {
             this.brick = brick;
+            this.inRange = inRange;
         }
 
         public override void Write(byte[] buffer, int offset, int count)
         {
+            if (!inRange())
+                throw new IOException("The brick is out of range");
             var frame = new byte[count];
             Array.Copy(buffer, offset, frame, 0, count);
             byte[] reply = brick.Answer(frame);

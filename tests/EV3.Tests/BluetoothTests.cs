@@ -41,20 +41,43 @@ namespace EV3.Tests
             Assert.Equal("{\"activityId\":4,\"resAsStr\":\"True\"}", callback.Next("IsBluetoothDisabled"));
         }
 
+        private const string BothBricks = "{\"activityId\":5,\"resAsStr\":\"{\\\"00:16:53:00:00:01\\\":\\\"EV3 One\\\",\\\"00:16:53:00:00:02\\\":\\\"EV3Two\\\"}\"}";
+
+        /// <summary>
+        /// Asks for the potential bricks until both are listed, for up to five seconds.
+        /// </summary>
+        private string Scan(IRequestToComLib scanner, TestCallback replies)
+        {
+            scanner.StartScanningForEV3s();
+            string list = null;
+            for (int i = 0; i < 50 && list != BothBricks; i++)
+            {
+                Thread.Sleep(100);
+                scanner.RequestPotentialEV3s(5);
+                list = replies.Next("PotentialEV3s");
+            }
+            scanner.StopScanningForEV3s();
+            return list;
+        }
+
         [Fact]
         public void ScanListsOnlyTheBricksPairedOrNot()
         {
-            const string both = "{\"activityId\":5,\"resAsStr\":\"{\\\"00:16:53:00:00:01\\\":\\\"EV3 One\\\",\\\"00:16:53:00:00:02\\\":\\\"EV3Two\\\"}\"}";
-            comLib.StartScanningForEV3s();
-            string list = null;
-            for (int i = 0; i < 50 && list != both; i++)
-            {
-                Thread.Sleep(100);
-                comLib.RequestPotentialEV3s(5);
-                list = callback.Next("PotentialEV3s");
-            }
-            comLib.StopScanningForEV3s();
-            Assert.Equal(both, list);
+            Assert.Equal(BothBricks, Scan(comLib, callback));
+        }
+
+        [Fact]
+        public void ScanStartedWhileTheRadioIsOffFindsTheBricksOnceItIsOn()
+        {
+            string bricks = Environment.GetEnvironmentVariable("STANDIN_BLUETOOTH_BRICKS");
+            Environment.SetEnvironmentVariable("STANDIN_BLUETOOTH_BRICKS", null);
+            var lib = new EV3CommLib();
+            var replies = new TestCallback();
+            ((IRemotableEV3CommLib)lib).Init(replies);
+            ((IRequestToComLib)lib).StartScanningForEV3s();
+
+            Environment.SetEnvironmentVariable("STANDIN_BLUETOOTH_BRICKS", bricks);
+            Assert.Equal(BothBricks, Scan(lib, replies));
         }
 
         [Fact]
@@ -73,6 +96,24 @@ namespace EV3.Tests
             Assert.Equal("{\"activityId\":3,\"resAsStr\":\"False\"}", callback.Next("DisconnectFromEV3"));
             comLib.RequestIsConnected(4);
             Assert.Equal("{\"activityId\":4,\"resAsStr\":\"False\"}", callback.Next("IsConnected"));
+        }
+
+        [Fact]
+        public void ABrickThatLeavesTheRangeIsReportedGoneAndConnectsAgainOnReturn()
+        {
+            string bricks = Environment.GetEnvironmentVariable("STANDIN_BLUETOOTH_BRICKS");
+            comLib.RequestConnectToEV3(1, PairedBrick);
+            Assert.Equal("{\"activityId\":1,\"resAsStr\":\"True\"}", callback.Next("ConnectToEV3"));
+
+            File.WriteAllLines(bricks, new[] { "001653000002 EV3Two unpaired" });
+            comLib.SendData(new byte[] { 0x07, 0x00, 0x2A, 0x00, 0x00, 0x02, 0x00, 0x01, 0x01 });
+            Assert.Equal(PairedBrick, callback.Next("Unplugged"));
+
+            File.WriteAllLines(bricks, new[] { "001653000001 EV3 One paired" });
+            comLib.RequestConnectToEV3(2, PairedBrick);
+            Assert.Equal("{\"activityId\":2,\"resAsStr\":\"True\"}", callback.Next("ConnectToEV3"));
+            comLib.RequestIsConnected(3);
+            Assert.Equal("{\"activityId\":3,\"resAsStr\":\"True\"}", callback.Next("IsConnected"));
         }
 
         [Fact]

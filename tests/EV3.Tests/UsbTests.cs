@@ -56,9 +56,10 @@ namespace EV3.Tests
 
         /// <summary>
         /// Drives the upgrade as the host does: ContinueFirmwareUpgrade again after each progress
-        /// reply, until 100 or an error; returns the progress values, or "error N".
+        /// reply, until 100 or an error; returns the progress values, or "error N". The brick is
+        /// unplugged once the progress reaches unplugAt.
         /// </summary>
-        private string Upgrade(int imageSize)
+        private string Upgrade(int imageSize, int unplugAt = 100)
         {
             var image = new byte[imageSize];
             new Random(imageSize).NextBytes(image);
@@ -73,6 +74,8 @@ namespace EV3.Tests
             onProgress = progress =>
             {
                 replies.Add(progress.ToString());
+                if (progress >= unplugAt)
+                    connection.DisconnectDevice();
                 if (progress > 0 && progress < 100)
                     Task.Run(recall);
             };
@@ -94,17 +97,16 @@ namespace EV3.Tests
         [Fact]
         public void FirmwareUpgradeDownloadsTheImageAndReachesHundredPercent()
         {
-            // Download reaches 93%, the checksum matches, the brick starts the new firmware.
-            string progress = Upgrade(3 * 1018 + 308);
+            // Download reaches 93%, the checksum matches, the brick restarts into the new firmware.
+            string progress = Upgrade(3 * 1018 + 100);
             Assert.StartsWith("0 1 ", progress);
             Assert.EndsWith(" 93 100", progress);
         }
 
         [Fact]
-        public void FirmwareOfTheWrongSizeFailsTheChecksum()
+        public void UnpluggingDuringTheDownloadFailsTheUpgrade()
         {
-            // The last chunk is sent as 308 bytes, so the brick's checksum differs.
-            Assert.EndsWith(" 93 error -1", Upgrade(3 * 1018 + 100));
+            Assert.EndsWith(" 45 error -1", Upgrade(3 * 1018 + 100, 45));
         }
     }
 }

@@ -95,11 +95,17 @@ namespace EV3
                     }
                 }
 
+                // A start that came after the loop ended runs a new worker.
                 lock (workerStateLock)
-                    workerState = WorkerState.isStopped;
+                    if (workerState == WorkerState.isRunning)
+                        StartBackgroundWorker();
+                    else
+                        workerState = WorkerState.isStopped;
                 Logger.D(ctx, tag, @"[" + className + "] WorkerTask:stopping...");
             } catch
             {
+                lock (workerStateLock)
+                    workerState = WorkerState.isStopped;
             }
         }
         protected override void StartBackgroundWorker()

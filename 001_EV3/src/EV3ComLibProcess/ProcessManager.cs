@@ -150,6 +150,9 @@ namespace EV3ComLibProcess {
 			catch (Exception e)
 			{
 				EV3.Logger.E(ctx, tag, "Exception caught during startup: " + e);
+				// Without the service the host has nothing to talk to; end as for any unhandled
+				// exception.
+				System.Environment.Exit(1);
 			}
 		}
 

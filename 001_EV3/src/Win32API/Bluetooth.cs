@@ -140,6 +140,9 @@ namespace Win32API
 		[DllImport("ws2_32.dll", SetLastError = true, CharSet = CharSet.Auto)]
 		private static extern int WSAStartup(ushort wVersionRequested, out WSAData wsaData);
 
+		[DllImport("ws2_32.dll", SetLastError = true)]
+		private static extern int WSACleanup();
+
 		internal enum ADDRESS_FAMILIES : short
 		{
 			AF_UNSPEC = 0,
@@ -280,10 +283,11 @@ namespace Win32API
                     int len = 256;
                     StringBuilder remotebufw = new StringBuilder(len);
                     WSAData data = new WSAData();
-                    // Starts Winsock on every read; the results of both calls are not checked, so
-                    // failure gives an empty or partial string.
+                    // Starts and stops Winsock on every read; the result of the formatting is not
+                    // checked, so failure gives an empty or partial string.
                     var ccode0 = WSAStartup(2, out data);
                     var ccode2 = WSAAddressToString(ref ine, Marshal.SizeOf(ine), IntPtr.Zero, remotebufw, ref len);
+                    if (ccode0 == 0) WSACleanup();
                     return remotebufw.ToString().Split(':')[0];
                 }
             }
@@ -297,9 +301,11 @@ namespace Win32API
                     WSAData data = new WSAData();
                     var ccode0 = WSAStartup(2, out data);
                     var ccode2 = WSAAddressToString(ref ine, Marshal.SizeOf(ine), IntPtr.Zero, remotebufw, ref len);
-                    // Takes the text after the first ':', which throws when the formatted string
-                    // has no port part.
-                    return remotebufw.ToString().Split(':')[1];
+                    if (ccode0 == 0) WSACleanup();
+                    // Takes the text after the first ':'; empty when the formatted string has no
+                    // port part (port zero, or formatting failed).
+                    string[] parts = remotebufw.ToString().Split(':');
+                    return parts.Length > 1 ? parts[1] : "";
                 }
             }
 

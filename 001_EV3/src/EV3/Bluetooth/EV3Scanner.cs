@@ -84,7 +84,11 @@ namespace EV3.Bluetooth
             workerState = WorkerState.isRunning;
             // Starts every run with an empty list.
             DeviceList = new List<DeviceInfo>();
-            SetupListenerForPairedDevices();
+            // Without a client no pass completes, so stop at once and let the next start retry.
+            if (TryToinitialize() == false)
+                workerState = WorkerState.isStopped;
+            else
+                SetupListenerForPairedDevices();
         }
         public void SetupListenerForPairedDevices()
         {
@@ -158,7 +162,7 @@ namespace EV3.Bluetooth
                     if (deviceListTmp[i].macAddressAsString == device.DeviceAddress.ToString())
                     {
                         found = true;
-                        device.Update();
+                        device.Refresh();
                         deviceListTmp[i] = Convert(device);
                     }
                 }

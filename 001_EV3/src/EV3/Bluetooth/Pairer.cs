@@ -133,7 +133,7 @@ namespace EV3.Bluetooth
              IntPtr hRadio,
             ref BluetoothDeviceInfo pbtdi,
             [MarshalAs(UnmanagedType.LPWStr)] string pszPasskey,
-            ulong ulPasskeyLength);
+            uint ulPasskeyLength);
         [DllImport("bthprops.cpl", SetLastError = true, CharSet = CharSet.None, ExactSpelling = false, EntryPoint = "BluetoothAuthenticateDeviceEx")]
         private static extern uint BluetoothAuthenticateDeviceEx(
             IntPtr hwndParentIn,
@@ -165,6 +165,7 @@ namespace EV3.Bluetooth
         private bool DoPairingAutoPairing(InTheHand.Net.Sockets.BluetoothDeviceInfo deviceInfo)
         {
             bool pairingResult = false;
+            bool subscribersInformed = false;
             try
             {
                 Logger.D(ctx, tag, "[DoPairingAutoPairing] - starting to pair with pin '1234'");
@@ -181,13 +182,15 @@ namespace EV3.Bluetooth
                 }
 
                 Logger.D(ctx, tag, "[DoPairingAutoPairing] - informing subscribers " + pairingResult.ToString());
+                subscribersInformed = true;
                 pairingDone(pairingResult);
                 Logger.D(ctx, tag, "[DoPairingAutoPairing] - informing subscribers .. done ");
             }
             catch (Exception ex)
             {
                 Logger.E(ctx, tag, "[DoPairingAutoPairing] Exception - DoPairing - informing subscribers " + ex.ToString());
-                pairingDone(false);
+                if (!subscribersInformed)
+                    pairingDone(false);
                 Logger.E(ctx, tag, "[DoPairingAutoPairing] Exception - DoPairing .. done ");
             }
             finally

@@ -132,13 +132,13 @@ namespace EV3.USB
 
 			private ContinueStates GotoNextState()
 			{
-				if (_fw_state != ContinueStates.ERROR)
+				if (_fw_state < ContinueStates.DONE)
 					_fw_state = (ContinueStates)(_fw_state + 1);
 				return _fw_state;
 			}
 			private ContinueStates GotoPrevState()
 			{
-				if (_fw_state != ContinueStates.INTERNET_DOWNLOAD_PREPARE)
+				if (_fw_state != ContinueStates.INTERNET_DOWNLOAD_PREPARE && _fw_state != ContinueStates.ERROR)
 					_fw_state = (ContinueStates)(_fw_state - 1);
 				return _fw_state;
 			}
@@ -178,6 +178,12 @@ namespace EV3.USB
 					{
 						Logger.D(ctx, tag, "[USB.Connection.OnFUMDeviceDisconnected] In FUM Mode");
 						RecallIn(5000, _RecallMethodWhenDisconnectedInFUMMode);
+						return;
+					}
+					if (_fw_state == ContinueStates.START_APPLICATION_SEND)
+					{
+						Logger.D(ctx, tag, "[USB.Connection.OnFUMDeviceDisconnected] Brick restarts with the new firmware");
+						GotoDoneState();
 						return;
 					}
 					// Otherwise ...
@@ -369,8 +375,8 @@ namespace EV3.USB
 				else
 				{
 					Logger.D(ctx, tag, "[USB.Connection.ContinueInState_INTERNET_DOWNLOAD][GetLatestAvailableFirmware] Reading from web URL =  " + URL);
-					System.Net.WebClient client = new System.Net.WebClient();
-					firmWareImg = client.DownloadData(URL);
+					using (System.Net.WebClient client = new System.Net.WebClient())
+						firmWareImg = client.DownloadData(URL);
 				}
 				return (firmWareImg);
 			}
@@ -660,8 +666,9 @@ namespace EV3.USB
 						send_bytes = new byte[_bytesRemaining];
 						System.Array.Copy(_firmwareBytes, _bytesDownloaded,
 										send_bytes, 0, _bytesRemaining);
-						_bytes_DL[0] = 0x38; // 56
-						_bytes_DL[1] = 0x01;
+						// Length of the rest: counter, type, opcode and the remaining bytes
+						_bytes_DL[0] = (byte)(_bytesRemaining + 4);
+						_bytes_DL[1] = (byte)((_bytesRemaining + 4) >> 8);
 					}
 					else
 					{
@@ -930,6 +937,7 @@ namespace EV3.USB
 				}
 				catch (Exception e)
 				{
+					_usb_client = null;
 					Logger.D(ctx, tag, "[ConnectDevice] failed " + e.ToString());
 				}
 			}

@@ -668,6 +668,9 @@ namespace EV3.WinDesktop.ComLib
                     else if (IsConnectedUSB(connectionState))
                     {
                         usbManager.DeviceConnection.WriteRead(cmd, USB.Manager.Connection.ReadWaitType.FastCall, null);
+                        // A failed USB write closes the device instead of throwing.
+                        if (!usbManager.DeviceConnection.IsConnected)
+                            throw new System.IO.IOException("USB write failed");
                     }
 
                 }
@@ -676,8 +679,8 @@ namespace EV3.WinDesktop.ComLib
                     Logger.E(ctx, tag, "IRequestToComLib.SendData - Unexpected Exception: " + ex.ToString());
                     string df = "no mac address";
 
-                    // Any write failure also drops the link, but connectionState is not reset, so
-                    // later sends try the same dead link again.
+                    // Any write failure drops the link and is reported to the other process as a
+                    // disconnect.
                     if (connectionState == ConnectionState.connected_bt)
                     {
                         // Bluetooth addresses are converted to the EV3 string form before logging;
@@ -691,6 +694,8 @@ namespace EV3.WinDesktop.ComLib
                         usbManager.DeviceConnection.DisconnectDevice();
                     }
                     Logger.E(ctx, tag, "IRequestToComLib.SendData - Disconnecting dev-mac: " + df);
+                    connectionState = ConnectionState.not_connected;
+                    MarshalReplies.Reply(cb.HandleDisconnectFromEV3, df);
                 }
             }
         } // SendData

@@ -49,9 +49,17 @@ namespace EV3.WinDesktop.ComLib
             return String.Format("\"resAsStr\":\"{0}\"", res ? "True" : "False");
         }
 
+        /// <summary>
+        /// Escapes backslashes and double quotes for use inside a JSON string.
+        /// </summary>
+        private static string EscapeJsonString(string text)
+        {
+            return (text ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"");
+        }
+
         private static string ReplyFormatNameMacPid(string name, string mac, uint pid)
         {
-            return String.Format("\"name\":\"{0}\",\"mac\":\"{1}\",\"pid\":{2}", name, mac, pid);
+            return String.Format("\"name\":\"{0}\",\"mac\":\"{1}\",\"pid\":{2}", EscapeJsonString(name), mac, pid);
         }
 
         private static string ReplyFormatDevListResult(List<EV3.Bluetooth.DeviceInfo> EV3DeviceList)
@@ -67,7 +75,8 @@ namespace EV3.WinDesktop.ComLib
                 devListBuffer.Append("\\\"");
                 devListBuffer.Append(deviceInfo.macAddressAsEV3MacString);
                 devListBuffer.Append("\\\":\\\"");
-                devListBuffer.Append(deviceInfo.name);
+                // The name is escaped twice: once for the list, once for the string it is sent in.
+                devListBuffer.Append(EscapeJsonString(EscapeJsonString(deviceInfo.name)));
                 devListBuffer.Append("\\\"");
                 ++idx;
             }
