@@ -9,7 +9,7 @@ namespace EV3
     public abstract class BackgroundWorkerBase
     {
         private const string tag = "BackgroundWorkerBase";
-        private const int ctx = 8;
+        private const int ctx = (int)LoggerContext.LowLevel;
 
         public string className = "Unknown";
         protected WorkerState workerState;
@@ -57,7 +57,7 @@ namespace EV3
     public abstract class BackgroundWorkerTask : BackgroundWorkerBase
     {
         private const string tag = "BackgroundWorkerTask";
-        private const int ctx = 8;
+        private const int ctx = (int)LoggerContext.LowLevel;
 
         private Thread worker;
         protected abstract void DoWork();

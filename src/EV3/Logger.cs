@@ -207,7 +207,7 @@ namespace EV3
             LogLevel = LoggerLevel.LoggerLevelDebug;
             // The context mask is ANDed with each call's context; a call is dropped when they
             // share no bit.
-            LogContext = 0xFFFF; // = All contexts active
+            LogContext = (int)LoggerContext.All;
         }
 
         public bool DebugLoggingEnabled

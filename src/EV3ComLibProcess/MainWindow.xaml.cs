@@ -12,7 +12,7 @@ namespace EV3ComLibProcess
     public partial class MainWindow : Window
     {
         private const string tag = "MainWindow";
-        private const int ctx = 1;
+        private const int ctx = (int)LoggerContext.App;
 
         public MainWindow()
         {

@@ -12,7 +12,7 @@ namespace ProcessHelpers
     static class ConsoleWindowHelper
     {
         private const string tag = "ConsoleWindowHelper";
-        private const int ctx = 1;
+        private const int ctx = (int)LoggerContext.App;
 
         private const int SW_HIDE = 0;
         private const int SW_SHOW = 5;

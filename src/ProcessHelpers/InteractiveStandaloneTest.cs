@@ -16,7 +16,7 @@ namespace ProcessHelpers
     class InteractiveStandaloneTest : IResponseFromComLib
     {
         private const string tag = "TestMode";
-        private const int ctx = 0xFF00;
+        private const int ctx = (int)LoggerContext.Test;
 
         private IRequestToComLib comLib;
 

@@ -13,7 +13,7 @@ namespace ProcessHelpers
     public class MemoryTracker : ITrackingHandler
     {
         private const string tag = "MemoryTracker";
-        private const int ctx = 1;
+        private const int ctx = (int)LoggerContext.App;
 
         /// <summary>
         /// Registers a new handler on every call, so calling this twice logs each disconnect twice.

@@ -12,7 +12,7 @@ namespace ProcessHelpers
     class VerySimpleConfigFileReader
     {
         private const string tag = "VerySimpleConfigFileReader";
-        private const int ctx = 1;
+        private const int ctx = (int)LoggerContext.App;
 
         /// <summary>
         /// Flag settings are null when absent and hold a fixed non-null marker when present, so
@@ -24,7 +24,7 @@ namespace ProcessHelpers
         /// <summary>
         /// All bits set, matching the logger default where every context is enabled.
         /// </summary>
-        public int logContext = 0xFFFF;
+        public int logContext = (int)LoggerContext.All;
         public string standaloneTestMode = null;
 
         public VerySimpleConfigFileReader(string configFilename)
@@ -100,7 +100,7 @@ namespace ProcessHelpers
                     logContext = Int32.Parse(parts[1]);
                 }
                 catch {
-                    logContext = 0xFFFF;
+                    logContext = (int)LoggerContext.All;
                 }
 
                 return;

@@ -12,7 +12,7 @@ namespace Win32API
 	public class Bluetooth
 	{
 		private const string tag = "BT.Win32API";
-		private const int ctx = 24;
+		private const int ctx = (int)(LoggerContext.Bluetooth | LoggerContext.LowLevel);
 		private const int BLUETOOTH_MAX_NAME_SIZE = 248;
 
 		#region (Bluetooth) dll

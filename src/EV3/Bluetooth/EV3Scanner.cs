@@ -12,7 +12,7 @@ namespace EV3.Bluetooth
     public class EV3Scanner : BackgroundWorkerBase
     {
         private const string tag = "EV3Scanner";
-        private const int ctx = 24;
+        private const int ctx = (int)(LoggerContext.Bluetooth | LoggerContext.LowLevel);
 
         private BluetoothClient client;
         private BluetoothComponent componentPaired;

@@ -24,7 +24,7 @@ namespace EV3.Bluetooth
     public class Manager
     {
         private const string tag = "BTManager";
-        private const int ctx = 24;
+        private const int ctx = (int)(LoggerContext.Bluetooth | LoggerContext.LowLevel);
 
         public EV3.Bluetooth.EV3Scanner EV3Scanner
         {

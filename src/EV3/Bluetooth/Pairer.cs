@@ -8,7 +8,7 @@ namespace EV3.Bluetooth
     public class Pairer
     {
         private const string tag = "BTPairer";
-        private const int ctx = 24;
+        private const int ctx = (int)(LoggerContext.Bluetooth | LoggerContext.LowLevel);
 
         public Action pairingStarted;
         public Action<bool> pairingDone;

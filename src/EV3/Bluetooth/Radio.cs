@@ -5,7 +5,7 @@ namespace EV3.Bluetooth
     public class Radio
     {
         private const string tag = "BTRadio";
-        private const int ctx = 24;
+        private const int ctx = (int)(LoggerContext.Bluetooth | LoggerContext.LowLevel);
 
         /// <summary>
         /// Counts as enabled when a primary radio exists and is not powered off; connectable and

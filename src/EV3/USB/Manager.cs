@@ -78,7 +78,7 @@ namespace EV3.USB
 			// FUM Start Application
 			byte[] _bytes_startApp;
 			const string tag = "USB.Connection";
-			const int ctx = 40;
+			const int ctx = (int)(LoggerContext.USB | LoggerContext.LowLevel);
 
 
 			System.Timers.Timer _recursiveCallTimer;
@@ -1149,7 +1149,7 @@ namespace EV3.USB
 		class Usb_Client_LoggerAdapter : Lego.Ev3.Desktop.ILog
 		{
 			const string tag = "USB.Connection.usb_client";
-			const int ctx = 40;
+			const int ctx = (int)(LoggerContext.USB | LoggerContext.LowLevel);
 			public void Debug(string msg)
 			{
 				Logger.D(ctx, tag, msg);

@@ -12,7 +12,7 @@ namespace EV3.USB
     public class PortInfo
     {
         private const string tag = "PortInfo";
-        private const int ctx = 40;
+        private const int ctx = (int)(LoggerContext.USB | LoggerContext.LowLevel);
 
         public delegate void USBDeviceEventHandler(object sender, USBDeviceEventArgs e);
         public event USBDeviceEventHandler USBDeviceAttached;

@@ -12,7 +12,7 @@ namespace EV3.USB
     public class USBDiscoverer
     {
         private const string tag = "USBDiscoverer";
-        private const int ctx = 40;
+        private const int ctx = (int)(LoggerContext.USB | LoggerContext.LowLevel);
 
         /// <summary>
         /// All three callbacks are invoked without a null check, so they must be assigned before

@@ -23,7 +23,7 @@ namespace EV3.WinDesktop.ComLib
 
         private const string tag = "ComLib";
 
-        private const int ctx = 2;
+        private const int ctx = (int)LoggerContext.Interface;
 
         private IResponseFromComLib cb;
 

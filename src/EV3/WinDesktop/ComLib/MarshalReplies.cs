@@ -10,7 +10,7 @@ namespace EV3.WinDesktop.ComLib
     public class MarshalReplies
     {
         private const string tag = "MarshalReplies";
-        private const int ctx = 2;
+        private const int ctx = (int)LoggerContext.Interface;
 
         /// <summary>
         /// The callback runs on a worker thread so that a caller holding dataProtect does not wait
