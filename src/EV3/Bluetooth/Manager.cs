@@ -4,6 +4,7 @@ using System.Threading;
 using InTheHand.Net;
 using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
+using EV3.USB.FUM;
 
 namespace EV3.Bluetooth
 {
@@ -146,7 +147,7 @@ namespace EV3.Bluetooth
                 if (cmd.Length < 5)
                     return false;
                 int byte5 = cmd[4];
-                if ((byte5 == 0x80) || (byte5 == 0x81))
+                if ((byte5 == (int)CommandType.DirectNoReply) || (byte5 == (int)CommandType.SystemNoReply))
                     return false;
                 return true;
             }

@@ -303,8 +303,8 @@ namespace EV3.USB
 				_continueCalled = 0;
 				_percentage = 0;
 				_percentageLastSent = 0;
-				_percentage = 1;
-				_percentageBaseline = 1;
+				_percentage = (int)FWPercentages.START;
+				_percentageBaseline = (int)FWPercentages.START;
 				_firmwareBytes = null;
 				_isPendingCall = false;
 				_tryCount = 0;
@@ -391,7 +391,7 @@ namespace EV3.USB
 
 					Logger.D(ctx, tag, "[USB.Connection.ContinueInState_INTERNET_DOWNLOAD] Firmware Size =  " + _firmwareBytes.Length + " bytes");
 
-					_percentageBaseline += 4;
+					_percentageBaseline += (int)FWPercentages.DOWNLOAD_FW_FROM_INTERNET;
 					GotoNextState();
 				}
 				catch(Exception e)
@@ -447,7 +447,7 @@ namespace EV3.USB
 						Logger.D(ctx, tag, "[USB.Connection.ContinueInState_SET_TO_FUM] Sending FUM message");
 
 						var send_bytes = new byte[1024];
-						send_bytes[0] = 0x04; send_bytes[4] = 0x81; send_bytes[5] = 0xA0;
+						send_bytes[0] = 0x04; send_bytes[4] = (byte)CommandType.SystemNoReply; send_bytes[5] = (byte)SystemCommand.EnterFirmwareUpdate;
 						WriteReadSpecial(send_bytes);
 					}
 				}
@@ -475,7 +475,7 @@ namespace EV3.USB
 					Logger.D(ctx, tag, "[USB.Connection.ContinueInState_ERASE_CHIP_SEND] Sending ERASE_CHIP message");
 
 					var send_bytes = new byte[1024];
-					send_bytes[0] = 0x04; send_bytes[4] = 0x01; send_bytes[5] = 0xF3;
+					send_bytes[0] = 0x04; send_bytes[4] = (byte)CommandType.SystemWithReply; send_bytes[5] = (byte)RecoveryCommand.ChipErase;
 					Task.Run(() => WriteReadSpecialLongLastingCall(send_bytes));
 					StopWatchStart();
 				}
@@ -496,7 +496,7 @@ namespace EV3.USB
 				// Update UI
 				if (ms < 55000)
 				{
-					_percentage = (int)(_percentageBaseline + (ms * 18 / 55000));
+					_percentage = (int)(_percentageBaseline + (ms * (int)FWPercentages.ERASE_CHIP / 55000));
 				}
 				if (_receivedFUMData != null)
 				{
@@ -522,7 +522,7 @@ namespace EV3.USB
 
 				_isPendingCall = false;
 				_receivedFUMData = null;
-				_percentageBaseline += 18;
+				_percentageBaseline += (int)FWPercentages.ERASE_CHIP;
 
 				_tryCount = 0;
 				StopWatchStart();
@@ -541,7 +541,7 @@ namespace EV3.USB
 					Logger.D(ctx, tag, "[USB.Connection.ContinueInState_BEGIN_DOWNLOAD_SEND]");
 					_isPendingCall = true;
 					byte[] send_bytes = new byte[1024];
-					send_bytes[0] = 0x0C; send_bytes[4] = 0x01; send_bytes[5] = 0xF1;
+					send_bytes[0] = 0x0C; send_bytes[4] = (byte)CommandType.SystemWithReply; send_bytes[5] = (byte)RecoveryCommand.BeginDownload;
 					send_bytes[12] = 0xFA;
 					WriteReadSpecial(send_bytes);
 					StopWatchStart();
@@ -622,7 +622,7 @@ namespace EV3.USB
 				_processedChunks = 0;
 				_bytes_DL = new byte[1024];
 				_bytes_DL[0] = 0xFE; _bytes_DL[1] = 0x03; _bytes_DL[2] = 0x01;
-				_bytes_DL[4] = 0x01; _bytes_DL[5] = 0xF2;
+				_bytes_DL[4] = (byte)CommandType.SystemWithReply; _bytes_DL[5] = (byte)RecoveryCommand.DownloadData;
 				_crcTable = InitializeCRCTable(_crc32Ieee);
 
 				GotoNextState();
@@ -724,7 +724,7 @@ namespace EV3.USB
 				long chunkTime = StopWathcElapsedTimeInMS();
 				if (_receivedFUMData != null)
 				{
-					_percentage = _percentageBaseline + (int)((70 * _bytesDownloaded) / _imageSize);
+					_percentage = _percentageBaseline + (int)(((int)FWPercentages.UPLOAD_TO_BRICK * _bytesDownloaded) / _imageSize);
 
 					if (_bytesRemaining > 0)
 					{
@@ -752,12 +752,12 @@ namespace EV3.USB
 			{
 				_isPendingCall = false;
 				_bytes_checkSum = new byte[1024];
-				_bytes_checkSum[0] = 0x0C; _bytes_checkSum[4] = 0x01; _bytes_checkSum[5] = 0xF5;
+				_bytes_checkSum[0] = 0x0C; _bytes_checkSum[4] = (byte)CommandType.SystemWithReply; _bytes_checkSum[5] = (byte)RecoveryCommand.GetChecksum;
 				_bytes_checkSum[12] = 0xFA;
 				_tryCount = 0;
 				StopWatchStart();
 				_receivedFUMData = null;
-				_percentageBaseline += 70;
+				_percentageBaseline += (int)FWPercentages.UPLOAD_TO_BRICK;
 
 				GotoNextState();
 				return _defaultWaitInMs;
@@ -808,7 +808,7 @@ namespace EV3.USB
 					// Update UI
 					if (ms < maxChecksumTimeInMs)
 					{
-						_percentage = (int)((int)_percentageBaseline + (ms * 6 / maxChecksumTimeInMs));
+						_percentage = (int)(_percentageBaseline + (ms * (int)FWPercentages.GET_CHECKSUM / maxChecksumTimeInMs));
 					}
 
 					uint check = BitConverter.ToUInt32(_receivedFUMData, 7);
@@ -848,7 +848,7 @@ namespace EV3.USB
 			{
 				_isPendingCall = false;
 				_bytes_startApp = new byte[1024];
-				_bytes_startApp[0] = 0x04; _bytes_startApp[4] = 0x01; _bytes_startApp[5] = 0xF4;
+				_bytes_startApp[0] = 0x04; _bytes_startApp[4] = (byte)CommandType.SystemWithReply; _bytes_startApp[5] = (byte)RecoveryCommand.StartApp;
 				_receivedFUMData = null;
 				_tryCount = 0;
 				StopWatchStart();
@@ -1121,7 +1121,7 @@ namespace EV3.USB
 				if (cmd.Length < 5) return false;
 
 				int type = cmd[4];
-				if (type == 0x80 || type == 0x81)
+				if (type == (int)CommandType.DirectNoReply || type == (int)CommandType.SystemNoReply)
 				{
 					return false;
 				}
