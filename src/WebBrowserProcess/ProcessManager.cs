@@ -73,7 +73,6 @@ namespace WebBrowserProcess
             Browser = browser;
             RootWindow = window;
 
-            Environment.GetCommandLineArgs();
             GuestHandle = new WindowInteropHelper(window).Handle;
             HostHandle = new IntPtr(0);
             // The handle decides the mode: hosted by a main application (window reparented and

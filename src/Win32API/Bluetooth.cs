@@ -66,7 +66,7 @@ namespace Win32API
 			public SYSTEMTIME stLastSeen;
 			public SYSTEMTIME stLastUsed;
 			//max number of characters is 248
-			[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 248)]
+			[MarshalAs(UnmanagedType.ByValTStr, SizeConst = BLUETOOTH_MAX_NAME_SIZE)]
 			public string szName;
 
 			public void Initialize()
@@ -286,7 +286,7 @@ namespace Win32API
                     // Starts and stops Winsock on every read; the result of the formatting is not
                     // checked, so failure gives an empty or partial string.
                     var ccode0 = WSAStartup(2, out data);
-                    var ccode2 = WSAAddressToString(ref ine, Marshal.SizeOf(ine), IntPtr.Zero, remotebufw, ref len);
+                    WSAAddressToString(ref ine, Marshal.SizeOf(ine), IntPtr.Zero, remotebufw, ref len);
                     if (ccode0 == 0) WSACleanup();
                     return remotebufw.ToString().Split(':')[0];
                 }
@@ -300,7 +300,7 @@ namespace Win32API
                     StringBuilder remotebufw = new StringBuilder(len);
                     WSAData data = new WSAData();
                     var ccode0 = WSAStartup(2, out data);
-                    var ccode2 = WSAAddressToString(ref ine, Marshal.SizeOf(ine), IntPtr.Zero, remotebufw, ref len);
+                    WSAAddressToString(ref ine, Marshal.SizeOf(ine), IntPtr.Zero, remotebufw, ref len);
                     if (ccode0 == 0) WSACleanup();
                     // Takes the text after the first ':'; empty when the formatted string has no
                     // port part (port zero, or formatting failed).

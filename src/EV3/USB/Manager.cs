@@ -133,13 +133,13 @@ namespace EV3.USB
 			private ContinueStates GotoNextState()
 			{
 				if (_fw_state < ContinueStates.DONE)
-					_fw_state = (ContinueStates)(_fw_state + 1);
+					_fw_state = _fw_state + 1;
 				return _fw_state;
 			}
 			private ContinueStates GotoPrevState()
 			{
 				if (_fw_state != ContinueStates.INTERNET_DOWNLOAD_PREPARE && _fw_state != ContinueStates.ERROR)
-					_fw_state = (ContinueStates)(_fw_state - 1);
+					_fw_state = _fw_state - 1;
 				return _fw_state;
 			}
 			private ContinueStates GotoDoneState()
@@ -643,7 +643,7 @@ namespace EV3.USB
 					// find index into crc32 table
 					uint index = ((crc ^ buffer[i]) & 255);
 					// lookup
-					crc = (uint)((crc >> 8) ^ _crcTable[index]);
+					crc = (crc >> 8) ^ _crcTable[index];
 				}
 				return ~crc;
 			}

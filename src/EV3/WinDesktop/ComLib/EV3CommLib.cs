@@ -280,7 +280,6 @@ namespace EV3.WinDesktop.ComLib
                 // opened.
                 if (btManager.DeviceConnection.IsConnected)
                 {
-                    string latestMac = btManager.DeviceConnection.LatestMacAddress;
                     btManager.DeviceConnection.DisconnectDevice();
                     connectionState = ConnectionState.not_connected;
                 }
@@ -308,7 +307,6 @@ namespace EV3.WinDesktop.ComLib
                 // Unlike OnUSBUnPlugged, this sends no reply to the other process.
                 if (IsConnectedUSB(connectionState))
                 {
-                    string latestMac = usbManager.DeviceConnection.LatestMacAddress;
                     usbManager.DeviceConnection.DisconnectDevice();
                     connectionState = ConnectionState.not_connected;
                 }
@@ -733,9 +731,6 @@ namespace EV3.WinDesktop.ComLib
                 txtBuf.Append("}");
                 Logger.D(ctx, tag, "DataIntegrityCheck OK - size = " + dataLen + " data = " + txtBuf);
             }
-            
-            byte messageStatus = dataFromBrick[2];
-            
         }//DataIntegrityCheck
 
         private string DataFromBrick2JSON(byte[] dataFromBrick)
