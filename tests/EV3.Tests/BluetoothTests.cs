@@ -8,7 +8,8 @@ using Xunit;
 namespace EV3.Tests
 {
     /// <summary>
-    /// Jobs 4-8 over Bluetooth, through EV3CommLib as the host calls it, on the stand-in radio.
+    /// Radio, scanning, pairing, connecting, disconnecting and sending over Bluetooth, through
+    /// EV3CommLib as the host calls it, on the stand-in radio.
     /// </summary>
     public class BluetoothTests
     {

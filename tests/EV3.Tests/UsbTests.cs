@@ -11,8 +11,8 @@ using Xunit;
 namespace EV3.Tests
 {
     /// <summary>
-    /// Jobs 8, 9 and 10 over USB, through EV3.USB.Manager as EV3CommLib calls it, on the stand-in
-    /// USB library and brick.
+    /// Sending, plug and unplug, and the firmware upgrade over USB, through EV3.USB.Manager as
+    /// EV3CommLib calls it, on the stand-in USB library and brick.
     /// </summary>
     public class UsbTests
     {

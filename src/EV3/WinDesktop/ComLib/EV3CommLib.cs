@@ -675,7 +675,7 @@ namespace EV3.WinDesktop.ComLib
                 catch (Exception ex)
                 {
                     Logger.E(ctx, tag, "IRequestToComLib.SendData - Unexpected Exception: " + ex.ToString());
-                    string df = "no mac address";
+                    string devMac = "no mac address";
 
                     // Any write failure drops the link and is reported to the other process as a
                     // disconnect.
@@ -683,17 +683,17 @@ namespace EV3.WinDesktop.ComLib
                     {
                         // Bluetooth addresses are converted to the EV3 string form before logging;
                         // the USB address is logged as it is.
-                        df = Bluetooth.DeviceInfo.BluetoothMacAddressToEV3String(btManager.DeviceConnection.LatestMacAddress);
+                        devMac = Bluetooth.DeviceInfo.BluetoothMacAddressToEV3String(btManager.DeviceConnection.LatestMacAddress);
                         btManager.DeviceConnection.DisconnectDevice();
                     }
                     else if (IsConnectedUSB(connectionState))
                     {
-                        df = usbManager.DeviceConnection.LatestMacAddress;
+                        devMac = usbManager.DeviceConnection.LatestMacAddress;
                         usbManager.DeviceConnection.DisconnectDevice();
                     }
-                    Logger.E(ctx, tag, "IRequestToComLib.SendData - Disconnecting dev-mac: " + df);
+                    Logger.E(ctx, tag, "IRequestToComLib.SendData - Disconnecting dev-mac: " + devMac);
                     connectionState = ConnectionState.not_connected;
-                    MarshalReplies.Reply(cb.HandleDisconnectFromEV3, df);
+                    MarshalReplies.Reply(cb.HandleDisconnectFromEV3, devMac);
                 }
             }
         } // SendData
